@@ -101,7 +101,7 @@ namespace zenridex.Controllers
         {
             int page = string.IsNullOrEmpty(Request["page"]) ? 1 : int.Parse(Request["page"]);
             int rows = string.IsNullOrEmpty(Request["rows"]) ? 15 : int.Parse(Request["rows"]);
-            string sortby = string.IsNullOrEmpty(Request["sort"]) ? "CreateTime" : Request["sort"];
+            string sortby = string.IsNullOrEmpty(Request["sort"]) ? "createdat" : Request["sort"];
             string sortdir = string.IsNullOrEmpty(Request["order"]) ? "asc" : Request["order"];
 
             var query = from m in db.vi_userprofiles

@@ -261,8 +261,9 @@ namespace Microsoft.AspNet.Identity
         List<string> NameErrors(TUser user)
         {
             var errors = new List<string>();
+            var owner = string.IsNullOrWhiteSpace(user.UserName) ? null : FindByName(user.UserName);
             if (string.IsNullOrWhiteSpace(user.UserName)) errors.Add("Name cannot be null or empty.");
-            else if (db.Users.Any(u => u.UserName == user.UserName && u.Id != user.Id)) errors.Add("Name " + user.UserName + " is already taken.");
+            else if (owner != null && owner.Id != user.Id) errors.Add("Name " + user.UserName + " is already taken.");
             return errors;
         }
 

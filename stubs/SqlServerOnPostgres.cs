@@ -19,6 +19,7 @@ namespace Stubs
         static readonly Regex identityInsert = new Regex(@"\s*SELECT (\[\w+\](?:, \[\w+\])*)\s+FROM \S+\s+WHERE @@ROWCOUNT > 0 AND .* = scope_identity\(\)");
         static readonly Regex tokens = new Regex(@"N?'(?:[^']|'')*'|\[dbo\]\.|\[([^\]]+)\]|\bAS bit\)|\bdatetime2\b|\b(?:INSERT|DELETE) (?=\[)|\bOUTER APPLY\b|\bCROSS APPLY\b|\bASC\b|\bDESC\b|\bLIKE\b", RegexOptions.IgnoreCase);
         static readonly Regex top = new Regex(@"SELECT TOP \(([^)]+)\) ");
+        static readonly Regex outerApply = new Regex(@"LEFT JOIN LATERAL\s*\(");
         static readonly Regex lateralAlias = new Regex(@"\G\)\s*AS ""\w+""");
 
         protected override string GetDbProviderManifestToken(DbConnection connection) { return "2012"; }
@@ -63,9 +64,9 @@ namespace Stubs
                 sql = sql.Remove(m.Index + 7, m.Length - 7);
                 sql = sql.Insert(End(sql, m.Index + 7), " LIMIT " + m.Groups[1].Value);
             }
-            for (int i = sql.IndexOf("LEFT JOIN LATERAL ("); i >= 0; i = sql.IndexOf("LEFT JOIN LATERAL (", i + 1))
+            for (var m = outerApply.Match(sql); m.Success; m = outerApply.Match(sql, m.Index + m.Length))
             {
-                var alias = lateralAlias.Match(sql, End(sql, i + 19));
+                var alias = lateralAlias.Match(sql, End(sql, m.Index + m.Length));
                 if (alias.Success) sql = sql.Insert(alias.Index + alias.Length, " ON TRUE");
             }
             return sql;

@@ -17,6 +17,12 @@ function show(id, answer) {
     document.getElementById(id).innerHTML = typeof answer == 'string' ? answer : JSON.stringify(answer);
 }
 
+// Posts a form to a JSON action and shows the answer in #msg, or hands it to then.
+function submitTo(form, url, then) {
+    post(url, fields(form)).then(then || function (r) { show('msg', r); });
+    return false;
+}
+
 function esc(s) {
     return String(s == null ? '' : s).replace(/[&<>"']/g, function (c) { return '&#' + c.charCodeAt(0) + ';'; });
 }
@@ -35,14 +41,15 @@ function signIn(form) {
     return false;
 }
 
-// Fills the table from a list action: each th with data-col names a field and sorts on a click,
-// data-html keeps the server's markup, and act(row) gives the last cell's links.
+// Fills the table from a list action: each th with data-col names a field and sorts on a click by
+// data-sort or that field, data-html keeps the server's markup, and act(row) gives the other cells.
 function grid(table, url, rows, search, act) {
     var state = { page: 1, sort: '', order: 'asc', pages: 1 };
     var cols = Array.prototype.map.call(table.tHead.rows[0].cells, function (th) {
-        if (th.dataset.col) th.onclick = function () {
-            state.order = state.sort == th.dataset.col && state.order == 'asc' ? 'desc' : 'asc';
-            state.sort = th.dataset.col;
+        var sort = th.dataset.sort || th.dataset.col;
+        if (sort) th.onclick = function () {
+            state.order = state.sort == sort && state.order == 'asc' ? 'desc' : 'asc';
+            state.sort = sort;
             load(1);
         };
         return th;
