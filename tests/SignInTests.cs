@@ -18,7 +18,7 @@ public class SignInTests
     {
         var name = await (await Browser.Admin()).NewUser();
         var user = await Browser.User(name);
-        Assert.Contains(name, await user.Page("User/Index"));
+        Assert.Contains(name, await user.Page("user"));
     }
 
     [Fact]
