@@ -38,7 +38,7 @@ namespace Stubs
             return CreateCommandDefinition(command);
         }
 
-        public static string Rewrite(string sql)
+        static string Rewrite(string sql)
         {
             sql = identityInsert.Replace(sql, m => " RETURNING " + string.Join(", ", m.Groups[1].Value.Split(',')
                 .Select(c => c.Trim().Trim('[', ']')).Select(c => "\"" + c.ToLowerInvariant() + "\" AS \"" + c + "\"")));

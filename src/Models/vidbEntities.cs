@@ -73,6 +73,7 @@ namespace zenridex.Models
         public decimal? manheim { get; set; }
     }
 
+    // Not derived from vi_VehRecords: EF would then take it for an entity of that table.
     public class VinRecViewModel
     {
         public int id { get; set; }
