@@ -261,9 +261,8 @@ namespace Microsoft.AspNet.Identity
         List<string> NameErrors(TUser user)
         {
             var errors = new List<string>();
-            var owner = string.IsNullOrWhiteSpace(user.UserName) ? null : FindByName(user.UserName);
             if (string.IsNullOrWhiteSpace(user.UserName)) errors.Add("Name cannot be null or empty.");
-            else if (owner != null && owner.Id != user.Id) errors.Add("Name " + user.UserName + " is already taken.");
+            else if ((FindByName(user.UserName) ?? user).Id != user.Id) errors.Add("Name " + user.UserName + " is already taken.");
             return errors;
         }
 
