@@ -253,6 +253,12 @@ namespace zenridex.Controllers
             // Always redirects to the public login page, including after an admin session.
             return RedirectToAction("LogOn", "Account");
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) db.Dispose();
+            base.Dispose(disposing);
+        }
                
     }
 }

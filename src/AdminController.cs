@@ -282,7 +282,7 @@ namespace zenridex.Controllers
                     {
                         var user = UserManager.FindById(up.UserId);
                         user.UserName = username;
-                        user.Email = username;
+                        user.Email = email;
 
                         if (UserManager.Update(user) != IdentityResult.Success)
                         { 
@@ -300,7 +300,12 @@ namespace zenridex.Controllers
                     {
                         var token = UserManager.GeneratePasswordResetToken(up.UserId);
 
-                        UserManager.ResetPassword(up.UserId, token, newpassword);
+                        var result = UserManager.ResetPassword(up.UserId, token, newpassword);
+
+                        if (!result.Succeeded)
+                        {
+                            return Json(string.Join(",", result.Errors));
+                        }
                     }
 
                     db.SaveChanges();
@@ -326,6 +331,11 @@ namespace zenridex.Controllers
                 var up = (from m in db.vi_userprofiles
                           where m.id == id
                           select m).FirstOrDefault();
+
+                if (up == null)
+                {
+                    return Json("Not exist");
+                }
 
                 var user = UserManager.FindById(up.UserId);
 
@@ -356,6 +366,7 @@ namespace zenridex.Controllers
         public JsonResult GetImportInfo(string filename, string filepath)
         {
             int col = 0, row = 0; 
+            filepath = Path.Combine(Server.MapPath("~/Upload/"), Path.GetFileName(filepath));
             using (var csv = new CsvReader(new StreamReader(filepath, Encoding.Default), false))
             {
                 col = csv.FieldCount;
@@ -369,11 +380,13 @@ namespace zenridex.Controllers
         {
             try
             {
+                filepath = Path.Combine(Server.MapPath("~/Upload/"), Path.GetFileName(filepath));
                 int row = 0, processed = 0, success = 0, error = 0; 
 
                 string err_id = "", success_id = "";
 
                 using (var csv = new CsvReader(new StreamReader(filepath, Encoding.Default), false))
+                using (var transaction = db.Database.BeginTransaction())
                 {
                     var col = csv.FieldCount;
 
@@ -471,6 +484,7 @@ namespace zenridex.Controllers
                     db.vi_VehRecords.AddRange(itemlist);
 
                     db.SaveChanges();
+                    transaction.Commit();
                 }
 
                 UploadController.DelFile(filepath);
@@ -478,7 +492,7 @@ namespace zenridex.Controllers
                 return Json(new
                 {
                     r = "ok",
-                    d = ""
+                    d = string.Format("{0} records imported, {1} lines could not be read", success, error)
                 });
             }
             catch (Exception ex)
@@ -631,6 +645,12 @@ namespace zenridex.Controllers
             {
                 return Json(exc.Message);
             }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) db.Dispose();
+            base.Dispose(disposing);
         }
     }
 }

@@ -341,5 +341,11 @@ namespace zenridex.Controllers
 
             return View(q);
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) db.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }

@@ -60,9 +60,10 @@ public class AccountTests
         var id = await admin.ProfileId(name);
         var profile = await admin.Post("Admin/GetUserprofileById", "id", id.ToString());
         Assert.Equal(name, profile.GetProperty("UserName").GetString());
-        string[] Edit(string username, string ischange) => ["id", id.ToString(), "username", username, "email", "new@example.com", "firstname", "Bo",
-            "lastname", "Ray", "phone", "1", "address", "2 Road", "ischange", ischange, "newpassword", "fresh22"];
+        string[] Edit(string username, string ischange, string newpassword = "fresh22") => ["id", id.ToString(), "username", username, "email", "new@example.com", "firstname", "Bo",
+            "lastname", "Ray", "phone", "1", "address", "2 Road", "ischange", ischange, "newpassword", newpassword];
         Assert.Equal("Duplicated username detected!", (await admin.Post("Admin/UpdateUserprofile", Edit(other, "false"))).GetString());
+        Assert.Equal("Passwords must have at least one digit ('0'-'9').", (await admin.Post("Admin/UpdateUserprofile", Edit(name, "true", "freshly"))).GetString());
         Assert.Equal("ok", (await admin.Post("Admin/UpdateUserprofile", Edit(name + "2", "true"))).GetString());
         Assert.Equal("Bo", (await admin.Post("Admin/GetUserprofileById", "id", id.ToString())).GetProperty("firstname").GetString());
         await Browser.User(name + "2", "fresh22");

@@ -32,6 +32,13 @@ public class VehicleTests
         Assert.Equal(7, info.GetProperty("row").GetInt32());
         Assert.False(File.Exists(await admin.Import()));
         await admin.Import();
+        var outside = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
+        File.Copy("vehicles.csv", outside);
+        Assert.Equal("fail", (await admin.Post("Admin/DoImportData", "filename", "vehicles.csv", "filepath", outside)).GetProperty("r").GetString());
+        Assert.True(File.Exists(outside));
+        File.Delete(outside);
+        var unsaved = await admin.Upload("bad.csv", Encoding.ASCII.GetBytes(File.ReadAllText("vehicles.csv") + "9,a,b,c,d,VIN\0X,2019,,,,,,,,,,,s,x,1,1,1,1,1\n"));
+        Assert.Equal("fail", (await admin.Post("Admin/DoImportData", "filename", "bad.csv", "filepath", unsaved.GetProperty("path").GetString())).GetProperty("r").GetString());
         Assert.Equal(6, (await Records(admin)).GetProperty("total").GetInt32());
     }
 
