@@ -77,9 +77,9 @@ namespace zenridex.Controllers
 
             // The result HTML only tells the user to check the old password; the actual failure
             // reasons in IdentityResult are not returned.
-            IdentityResult ss = UserManager.ChangePassword(User.Identity.GetUserId(), oldpassword, newpassword);
+            IdentityResult changeResult = UserManager.ChangePassword(User.Identity.GetUserId(), oldpassword, newpassword);
 
-            if (ss.Succeeded == true)
+            if (changeResult.Succeeded == true)
             {
                 result = "<span style=\"color:green\">password changed successfully</span>";
             }
@@ -123,13 +123,13 @@ namespace zenridex.Controllers
             try
             {
                 string UserId = User.Identity.GetUserId();
-                vi_userprofiles o = db.vi_userprofiles
+                vi_userprofiles profile = db.vi_userprofiles
                     .Where(m => m.UserId == UserId)
                     .FirstOrDefault();
                 // A signed-in user without a profile row gets "Invalid" and nothing is saved.
-                if (o != null)
+                if (profile != null)
                 {
-                    string oldemail = o.email;
+                    string oldemail = profile.email;
                     // The Identity user's email is updated first; the profile email changes only
                     // if that update returns IdentityResult.Success, so a failure leaves both
                     // records on the old address.
@@ -142,13 +142,13 @@ namespace zenridex.Controllers
                         {
                             return Json("failed to change email");
                         }
-                        o.email = email;
+                        profile.email = email;
                     }
 
-                    o.firstname = firstname;
-                    o.lastname = lastname;                    
-                    o.phone = phone;
-                    o.address = address;
+                    profile.firstname = firstname;
+                    profile.lastname = lastname;                    
+                    profile.phone = phone;
+                    profile.address = address;
                     db.SaveChanges();
                     return Json("ok"); 
                 }
