@@ -70,10 +70,10 @@ function grid(table, url, rows, search, act) {
             pager.innerHTML = 'Page ' + Math.min(state.page, state.pages) + ' of ' + state.pages + ', ' + d.total + ' in all ';
             [['&lt; Previous', state.page - 1], ['Next &gt;', state.page + 1]].forEach(function (b) {
                 if (b[1] < 1 || b[1] > state.pages) return;
-                var a = document.createElement('button');
-                a.innerHTML = b[0];
-                a.onclick = function () { load(b[1]); };
-                pager.appendChild(a);
+                var button = document.createElement('button');
+                button.innerHTML = b[0];
+                button.onclick = function () { load(b[1]); };
+                pager.appendChild(button);
             });
         });
     }
